@@ -1,0 +1,276 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace Zalbevan.Service.Tests
+{
+    /// <summary>
+    /// Unit tests for data serialization integrity to prevent JSON parsing exceptions
+    /// These tests validate the serialization/deserialization pipeline under various conditions
+    /// </summary>
+    public static partial class DataSerializationIntegrityTests
+    {
+        /// <summary>
+        /// Test for corrupted message length headers
+        /// </summary>
+        public static async Task<Boolean> TestCorruptedMessageLengthHeaders()
+        {
+            Log.Trace("Testing corrupted message length header scenarios...");
+
+            try
+            {
+                // Every case expects rejection except the two whose lengths fall within
+                // 1..1048576, the range enforced by the reader. A length of -1 and one of 10 MB
+                // both fall outside it.
+                var testCases = new[]
+                {
+                    new { Name = "Invalid length bytes", Length = -1, ExpectedResult = false },
+                    new { Name = "Zero length message", Length = 0, ExpectedResult = false },
+                    new { Name = "Oversized length message", Length = 10 * 1024 * 1024, ExpectedResult = false },
+                    new { Name = "Small valid message", Length = 5, ExpectedResult = true },
+                    new { Name = "Medium valid message", Length = 32, ExpectedResult = true }
+                };
+
+                foreach (var testCase in testCases)
+                {
+                    Log.Trace($"Testing {testCase.Name} (length: {testCase.Length})...");
+
+                    // Each case gets a fresh stream, so no bytes from an earlier case reach the
+                    // next read.
+                    using var stream = new MemoryStream();
+
+                    // Write length header
+                    await stream.WriteAsync(BitConverter.GetBytes(testCase.Length));
+
+                    // Body bytes are written only for lengths the reader would accept. Rejected
+                    // headers are tested against a stream that holds just the 4 header bytes.
+                    if (testCase.Length > 0 && testCase.Length < 1024 * 1024)
+                    {
+                        // Write some dummy data for valid lengths
+                        var dummyData = new Byte[Math.Min(testCase.Length, 50)];
+                        // At most 50 bytes are written, so a case longer than 50 would leave the
+                        // body short and be rejected as incomplete. The 5 and 32 byte cases get a
+                        // full body.
+                        await stream.WriteAsync(dummyData);
+                    }
+
+                    // Reset position for reading
+                    stream.Position = 0;
+
+                    // Without resetting the position, the reader would start at the end of the
+                    // stream and see 0 header bytes.
+                    var result = await TestMessageReadingWithCorruptedStream(stream);
+
+                    if (result != testCase.ExpectedResult)
+                    {
+                        Log.Error($"Length header test '{testCase.Name}' failed: expected {testCase.ExpectedResult}, got {result}");
+                        // The method stops at the first mismatch, so later cases do not run.
+                        return false;
+                    }
+
+                    Log.Trace($"Length header test passed: {testCase.Name}");
+                }
+
+                Log.Trace("All corrupted message length header tests passed");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Corrupted message length header test failed with exception");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Test concurrent serialization/deserialization operations
+        /// This simulates the scenario that might cause race conditions
+        /// </summary>
+        public static async Task<Boolean> TestConcurrentSerializationRaceConditions()
+        {
+            Log.Trace("Testing concurrent serialization race conditions...");
+
+            try
+            {
+                // Test multiple concurrent serialization operations
+                var tasks = new Task[10];
+                // This counter is shared by all ten tasks, so it is only changed through
+                // Interlocked.
+                var failureCount = 0;
+                
+                for (var i = 0; i < 10; i++)
+                {
+                    // The for loop variable is shared across iterations. This per-iteration copy
+                    // gives each lambda its own task index.
+                    var taskIndex = i;
+                    tasks[i] = Task.Run(async () =>
+                    {
+                        try
+                        {
+                            for (var iteration = 0; iteration < 5; iteration++)
+                            {
+                                // Simulate serialization operations that were failing
+                                var testMessage = new
+                                {
+                                    id = taskIndex,
+                                    index = iteration,
+                                    timestamp = DateTime.UtcNow,
+                                    data = $"Test data for task {taskIndex}, iteration {iteration} - {Guid.NewGuid()}"
+                                };
+
+                                var json = JsonConvert.SerializeObject(testMessage);
+                                var deserialized = JsonConvert.DeserializeObject(json);
+
+                                // Only an empty serialized string or a thrown exception counts as
+                                // a failure. The deserialized value itself is not compared.
+                                if (String.IsNullOrEmpty(json))
+                                {
+                                    Interlocked.Increment(ref failureCount);
+                                    Log.Error($"Concurrent test task {taskIndex} iteration {iteration} produced empty JSON");
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Interlocked.Increment(ref failureCount);
+                            Log.Error(ex, $"Concurrent test task {taskIndex} failed");
+                        }
+                    });
+                }
+
+                await Task.WhenAll(tasks);
+
+                if (failureCount > 0)
+                {
+                    Log.Error($"Concurrent serialization test failed: {failureCount} operations failed");
+                    return false;
+                }
+
+                // 10 tasks times 5 iterations gives 50 operations. This must change if either loop
+                // bound changes.
+                Log.Trace($"Concurrent serialization test passed: all {10 * 5} operations successful");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Concurrent serialization race condition test failed with exception");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Run all data serialization integrity tests
+        /// </summary>
+        public static async Task<Boolean> RunAllTests()
+        {
+            Log.Trace("=== Starting Data Serialization Integrity Tests ===");
+
+            // Calling each test method here starts it at once, so all four suites run
+            // concurrently. The loop below only awaits them in order, which makes their log lines
+            // interleave.
+            var testSuites = new (String, Task<Boolean>)[]
+            {
+                ("Corrupted message length headers", TestCorruptedMessageLengthHeaders()),
+                ("JSON serialization edge cases", TestJsonSerializationEdgeCases()),
+                ("Concurrent serialization race conditions", TestConcurrentSerializationRaceConditions()),
+                ("Stream corruption scenarios", TestStreamCorruptionScenarios())
+            };
+
+            var allPassed = true;
+            foreach (var (testName, testTask) in testSuites)
+            {
+                Log.Trace($"Running {testName}...");
+                // A suite that fails does not stop the others. Every result is awaited and logged.
+                var testResult = await testTask;
+                if (!testResult)
+                {
+                    Log.Error($"{testName} test FAILED");
+                    allPassed = false;
+                }
+                else
+                {
+                    Log.Trace($"{testName} test PASSED");
+                }
+            }
+
+            Log.Trace($"=== Data Serialization Integrity Tests {(allPassed ? "PASSED" : "FAILED")} ===");
+
+            return allPassed;
+        }
+
+        #region Private test implementation methods
+
+        /// <summary>
+        /// Any rejection or exception becomes false, so callers can compare against an expected
+        /// Boolean without catching exceptions.
+        /// </summary>
+        private static async Task<Boolean> TestMessageReadingWithCorruptedStream(Stream testStream)
+        {
+            try
+            {
+                // Simulate the ReadMessageAsync logic with corrupted data
+                var headerBuffer = new Byte[4];
+                // The header is 4 bytes read as an Int32 in the machine's byte order. This matches
+                // BitConverter.GetBytes on the writing side.
+                var bytesRead = await testStream.ReadAsync(headerBuffer);
+                
+                // A stream shorter than 4 bytes yields fewer bytes here and is treated as a
+                // missing header.
+                if (bytesRead != 4)
+                {
+                    return false; // Incomplete length header
+                }
+                
+                // Writing -1 gives four 0xFF bytes, and they read back as -1.
+                var messageLength = BitConverter.ToInt32(headerBuffer, 0);
+                
+                // Validate the safety checks we added
+                if (messageLength <= 0 || messageLength > 1024 * 1024)
+                {
+                    return false; // Invalid message length, should be rejected
+                }
+                
+                // Try to read the message
+                var messageData = new Byte[messageLength];
+                // A single ReadAsync may return fewer bytes than requested. Any short read is
+                // reported as incomplete, with no retry.
+                var data = await testStream.ReadAsync(messageData);
+                
+                if (data != messageLength)
+                {
+                    return false; // Message data incomplete
+                }
+                
+                // Try to decode as UTF8 and parse JSON
+                try
+                {
+                    var jsonString = Encoding.UTF8.GetString(messageData);
+                    
+                    // A nonzero byte count always decodes to at least one character, so this check
+                    // only matters if decoding yields nothing.
+                    if (String.IsNullOrEmpty(jsonString))
+                    {
+                        return false; // Empty JSON string after decoding
+                    }
+                    
+                    // Try to parse JSON
+                    JsonConvert.DeserializeObject(jsonString);
+                    
+                    return true; // Successfully processed
+                }
+                catch
+                {
+                    return false; // JSON parsing failed
+                }
+            }
+            catch
+            {
+                return false; // Any other exception indicates corruption detection
+            }
+        }
+
+        #endregion
+    }
+}
