@@ -172,7 +172,7 @@ namespace Zalbevan.Service.Tests
                         AsyncNativeMessagingHandler handler = null;
                         try
                         {
-                            // The queue size, concurrency and timeout come from the constant
+                            // The queue size, batch size and batch delay come from the constant
                             // table. A missing index or an absent Int32 table throws here and is
                             // reported as a handler failure.
                             handler = new AsyncNativeMessagingHandler(
@@ -180,8 +180,8 @@ namespace Zalbevan.Service.Tests
                                 inputStream,
                                 outputStream,
                                 maxQueueSize: ConstantData.GetInt32(37),
-                                maxConcurrency: ConstantData.GetInt32(43),
-                                requestTimeoutSeconds: ConstantData.GetInt32(39));
+                                batchSize: ConstantData.GetInt32(43),
+                                batchDelayMs: ConstantData.GetInt32(39));
 
                             Log.Trace(StringResolver.GetString(56857));
                         }
