@@ -298,6 +298,14 @@ namespace Zalbevan.Service
             }
         }
 
+        /// <summary>
+        /// False when the stream ends before count bytes are in the buffer.
+        /// </summary>
+        private async Task<Boolean> TryReadBytesAsync(Stream stream, Byte[] buffer, Int32 count, CancellationToken cancellationToken)
+        {
+            return await stream.ReadAtLeastAsync(buffer.AsMemory(0, count), count, false, cancellationToken) == count;
+        }
+
         private async Task AttemptStreamRecoveryAsync(CancellationToken cancellationToken)
         {
             try
@@ -573,6 +581,20 @@ namespace Zalbevan.Service
                     return this.isChromeConnected;
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            if(this.isDisposed)
+            {
+                return;
+            }
+            this.isDisposed = true;
+            this.cancellationTokenSource.Cancel();
+            this.channelWriter.TryComplete();
+            SafeDispose(this.messageBatcher, nameof(this.messageBatcher));
+            SafeDispose(this.writeLock, nameof(this.writeLock));
+            SafeDispose(this.cancellationTokenSource, nameof(this.cancellationTokenSource));
         }
 
         /// <summary>

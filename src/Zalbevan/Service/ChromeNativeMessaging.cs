@@ -126,6 +126,12 @@ namespace Zalbevan.Service
                             ConstantData.GetInt32(37),
                             ConstantData.GetInt32(43),
                             ConstantData.GetInt32(39));
+                        var forwardingHandler = new ProtocolForwardingHandler(localClient);
+                        handler.MessageReceived += message =>
+                        {
+                            forwardingHandler.HandleMessage(message);
+                            return Task.CompletedTask;
+                        };
 
                         // Subscribe to completion event
                         handler.ChromeDisconnected += () =>
@@ -154,7 +160,7 @@ namespace Zalbevan.Service
                         };
 
                         // Start the native messaging handler
-                        _ = handler.Start();
+                        handler.Start();
                         
                         // Wait for handler to complete disconnection from Chrome
                         await completion.Task;

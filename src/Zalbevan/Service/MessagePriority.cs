@@ -1,0 +1,7 @@
+namespace Zalbevan.Service
+{
+    public enum MessagePriority
+    {
+        Normal
+    }
+}
