@@ -459,6 +459,28 @@ namespace Zalbevan.Service
             }
         }
 
+        /// <summary>
+        /// Returns the JSON held in a JSON string literal, such as "{\"action\":\"x\"}"; null for
+        /// any other text.
+        /// </summary>
+        private string ProcessEscapedJson(string text)
+        {
+            string trimmed = text.Trim();
+            if (trimmed.Length < 2 || !trimmed.StartsWith("\"") || !trimmed.EndsWith("\""))
+                return null;
+
+            try
+            {
+                string unescaped = JsonConvert.DeserializeObject<string>(trimmed);
+                return IsValidJsonStructure(unescaped) ? unescaped : null;
+            }
+            catch (JsonException ex)
+            {
+                Log.Error(ex, "ProcessEscapedJson: text is not an escaped JSON string");
+                return null;
+            }
+        }
+
 
         protected override bool TryPreProcessRequest(ZalbevanMessageRequest request, out object response)
         {
