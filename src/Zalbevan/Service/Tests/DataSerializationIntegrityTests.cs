@@ -85,6 +85,50 @@ namespace Zalbevan.Service.Tests
         }
 
         /// <summary>
+        /// Test that edge-case objects round-trip through JsonConvert unchanged
+        /// </summary>
+        public static async Task<Boolean> TestJsonSerializationEdgeCases()
+        {
+            Log.Trace("Testing JSON serialization edge cases...");
+
+            try
+            {
+                var testCases = new[]
+                {
+                    new { Name = "Empty strings", Value = (Object)new { text = "", nested = new { inner = "" } } },
+                    new { Name = "Quotes and backslashes", Value = (Object)new { text = "say \"hi\" to C:\\path\\file \\\"" } },
+                    new { Name = "Non-ASCII text", Value = (Object)new { text = "Grüße, 测试, مرحبا, 😀" } },
+                    new { Name = "Nested objects and arrays", Value = (Object)new { outer = new { items = new[] { new { id = 1 }, new { id = 2 } } }, grid = new[] { new[] { 1, 2 }, new Int32[0] } } },
+                    new { Name = "Null values", Value = (Object)new { text = (String)null, nested = new { value = (Object)null } } },
+                    new { Name = "Large numbers", Value = (Object)new { max = Int64.MaxValue, min = Int64.MinValue, real = Double.MaxValue, tiny = Double.Epsilon } }
+                };
+
+                foreach (var testCase in testCases)
+                {
+                    // The parsed copy is serialized again and must give the same text back.
+                    var json = JsonConvert.SerializeObject(testCase.Value);
+                    var roundTrip = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(json));
+
+                    if (roundTrip != json)
+                    {
+                        Log.Error($"Edge case '{testCase.Name}' changed in the round trip: {json} became {roundTrip}");
+                        return false;
+                    }
+
+                    Log.Trace($"Edge case passed: {testCase.Name}");
+                }
+
+                Log.Trace("All JSON serialization edge case tests passed");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "JSON serialization edge case test failed with exception");
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Test concurrent serialization/deserialization operations
         /// This simulates the scenario that might cause race conditions
         /// </summary>
@@ -156,6 +200,52 @@ namespace Zalbevan.Service.Tests
             catch (Exception ex)
             {
                 Log.Error(ex, "Concurrent serialization race condition test failed with exception");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Test that cut, short and non-JSON frames are rejected and a whole JSON frame is accepted
+        /// </summary>
+        public static async Task<Boolean> TestStreamCorruptionScenarios()
+        {
+            Log.Trace("Testing stream corruption scenarios...");
+
+            try
+            {
+                var jsonBody = Encoding.UTF8.GetBytes("{\"action\":\"test\",\"data\":{\"value\":1}}");
+                var testCases = new[]
+                {
+                    new { Name = "Header cut short", Header = new Byte[] { 0x10, 0x00 }, Body = new Byte[0], ExpectedResult = false },
+                    new { Name = "Header promises more than the body holds", Header = BitConverter.GetBytes(jsonBody.Length + 10), Body = jsonBody, ExpectedResult = false },
+                    new { Name = "Body that is not JSON", Header = BitConverter.GetBytes(14), Body = Encoding.UTF8.GetBytes("{ invalid json"), ExpectedResult = false },
+                    new { Name = "Whole JSON frame", Header = BitConverter.GetBytes(jsonBody.Length), Body = jsonBody, ExpectedResult = true }
+                };
+
+                foreach (var testCase in testCases)
+                {
+                    using var stream = new MemoryStream();
+                    await stream.WriteAsync(testCase.Header);
+                    await stream.WriteAsync(testCase.Body);
+                    stream.Position = 0;
+
+                    var result = await TestMessageReadingWithCorruptedStream(stream);
+
+                    if (result != testCase.ExpectedResult)
+                    {
+                        Log.Error($"Stream corruption test '{testCase.Name}' failed: expected {testCase.ExpectedResult}, got {result}");
+                        return false;
+                    }
+
+                    Log.Trace($"Stream corruption test passed: {testCase.Name}");
+                }
+
+                Log.Trace("All stream corruption scenario tests passed");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Stream corruption scenario test failed with exception");
                 return false;
             }
         }

@@ -118,6 +118,43 @@ namespace Zalbevan.Service.Tests
             }
         }
 
+        private static async Task TestMessageProcessingUnderLoad()
+        {
+            try
+            {
+                // One client and one started handler take many messages at once, through both
+                // the handler's batcher and the client's send path.
+                using var inputStream = new MemoryStream();
+                using var outputStream = new MemoryStream();
+                using var garlanixLocalClient = new GarlanixLocalClient();
+                using var handler = new AsyncNativeMessagingHandler(garlanixLocalClient, inputStream, outputStream, 100, 10, 50);
+                handler.Start();
+
+                var sendTasks = new Task[50];
+                for (var i = 0; i < sendTasks.Length; i++)
+                {
+                    var messageId = i;
+                    sendTasks[i] = Task.Run(async () =>
+                    {
+                        var json = JsonConvert.SerializeObject(new { action = $"LoadMessage_{messageId}", data = new { index = messageId } });
+                        var bytes = Encoding.UTF8.GetBytes(json);
+                        garlanixLocalClient.SendMessage(bytes);
+                        await handler.SendMessageAsync(bytes);
+                    });
+                }
+
+                await Task.WhenAll(sendTasks);
+                await handler.StopAsync();
+
+                Log.Trace($"[PluginTest] ✅ {sendTasks.Length} concurrent messages processed");
+            }
+            catch (System.TypeInitializationException tex)
+            {
+                Log.Error(tex, "[PluginTest] ⚠️  TypeInitializationException in concurrent message processing test");
+                throw;
+            }
+        }
+
         private static async Task TestConcurrentPluginActions()
         {
             try
@@ -280,6 +317,27 @@ namespace Zalbevan.Service.Tests
                 Log.Error(tex, "[PluginTest] ⚠️  TypeInitializationException in error conditions test");
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Writes everything to the error log, because it runs only after a failure.
+        /// </summary>
+        private static void LogExceptionDetails(Exception exception)
+        {
+            Log.Error("[PluginTest] Exception details:");
+            Log.Error("[PluginTest] Type: " + exception.GetType().FullName);
+            Log.Error("[PluginTest] Message: " + exception.Message);
+            if (exception is TypeInitializationException typeInitEx)
+            {
+                Log.Error("[PluginTest] Type that failed to initialize: " + typeInitEx.TypeName);
+                if (typeInitEx.InnerException != null)
+                {
+                    Log.Error("[PluginTest] Inner exception type: " + typeInitEx.InnerException.GetType().FullName);
+                    Log.Error("[PluginTest] Inner exception message: " + typeInitEx.InnerException.Message);
+                    Log.Error("[PluginTest] Inner exception stack trace: " + typeInitEx.InnerException.StackTrace);
+                }
+            }
+            Log.Error("[PluginTest] Stack trace: " + exception.StackTrace);
         }
     }
 }

@@ -241,6 +241,74 @@ namespace Zalbevan.Service.Tests
         }
 
         /// <summary>
+        /// Verify concurrent clients and handlers take good and broken messages without failing
+        /// </summary>
+        private static async Task TestPluginCommunicationPathSafety()
+        {
+            try
+            {
+                Log.Trace("  - Testing concurrent sends through clients and handlers");
+
+                // Only JSON objects and broken shapes are sent: the client ends the process on a
+                // JSON array, string or number.
+                var validBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { action = "getSettings", payload = new { key = "concurrent" } }));
+                var invalidBytes = Encoding.UTF8.GetBytes("{ invalid json");
+                var tasks = new Task[5];
+                var exceptions = new Exception[tasks.Length];
+
+                for (int i = 0; i < tasks.Length; i++)
+                {
+                    var index = i;
+                    tasks[i] = Task.Run(async () =>
+                    {
+                        try
+                        {
+                            using (var client = new GarlanixLocalClient())
+                            using (var stdin = new MemoryStream())
+                            using (var stdout = new MemoryStream())
+                            using (var asyncHandler = new AsyncNativeMessagingHandler(client, stdin, stdout, 5, 30, 60))
+                            {
+                                client.SendMessage(validBytes);
+                                client.SendMessage(invalidBytes);
+                                await asyncHandler.SendMessageAsync(validBytes);
+                                await asyncHandler.SendMessageAsync(invalidBytes);
+                            }
+                        }
+                        catch (TypeInitializationException)
+                        {
+                            throw;
+                        }
+                        catch (Exception ex)
+                        {
+                            // Each task writes only to its own slot, so no locking is needed.
+                            exceptions[index] = ex;
+                        }
+                    });
+                }
+
+                // A TypeInitializationException from any task is rethrown here.
+                await Task.WhenAll(tasks);
+
+                var handledCount = 0;
+                for (int i = 0; i < exceptions.Length; i++)
+                {
+                    if (exceptions[i] != null)
+                    {
+                        handledCount++;
+                        Log.Error(exceptions[i], $"  - Concurrent operation {i} raised an exception");
+                    }
+                }
+
+                Log.Trace($"  - SUCCESS: {tasks.Length} concurrent operations completed, {handledCount} exceptions handled");
+            }
+            catch (TypeInitializationException typeInitEx)
+            {
+                Log.Error($"  - ERROR: TypeInitializationException during concurrent operations: {typeInitEx.TypeName}");
+                throw;
+            }
+        }
+
+        /// <summary>
         /// Verify proper error handling and diagnostics
         /// </summary>
         private static async Task TestErrorHandlingVerification()
@@ -360,6 +428,24 @@ namespace Zalbevan.Service.Tests
                 Log.Error($"  - ERROR: TypeInitializationException during original error scenario integration: {typeInitEx.TypeName}");
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Logs every exception down the inner chain, then the outer stack
+        /// </summary>
+        private static void LogDetailedExceptionAnalysis(Exception exception)
+        {
+            Log.Error("=== Detailed exception analysis ===");
+            var level = 0;
+            for (var current = exception; current != null; current = current.InnerException, level++)
+            {
+                Log.Error($"  - Level {level}: {current.GetType().FullName}: {current.Message}");
+                if (current is TypeInitializationException typeInitEx)
+                {
+                    Log.Error($"  - Level {level} type that failed to initialize: {typeInitEx.TypeName}");
+                }
+            }
+            Log.Error($"  - Stack trace: {exception.StackTrace}");
         }
     }
 }
