@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -44,14 +45,16 @@ namespace Zalbevan.Service.UnitTests
         }
 
         /// <summary>
-        /// Only JSON objects and broken shapes: a JSON array, string or number ends the process.
+        /// A JSON object, or one held in an escaped JSON string, is published; other shapes are not.
         /// </summary>
         [Theory]
-        [InlineData(null, false)]
-        [InlineData("", false)]
-        [InlineData("{ invalid json", false)]
-        [InlineData("{\"action\":\"x\",\"data\":{\"list\":[1,null],\"flag\":true}}", true)]
-        public void SendMessagePublishesOnlyWholeJsonObjects(string text, bool published)
+        [InlineData(null, null)]
+        [InlineData("", null)]
+        [InlineData("{ invalid json", null)]
+        [InlineData("[1,2]", null)]
+        [InlineData("{\"action\":\"x\",\"data\":{\"list\":[1,null],\"flag\":true}}", "{\"action\":\"x\",\"data\":{\"list\":[1,null],\"flag\":true}}")]
+        [InlineData("\"{\\\"action\\\":\\\"x\\\"}\"", "{\"action\":\"x\"}")]
+        public void SendMessagePublishesOnlyWholeJsonObjects(string text, string published)
         {
             using var client = new GarlanixLocalClient();
             var messages = new List<byte[]>();
@@ -59,11 +62,29 @@ namespace Zalbevan.Service.UnitTests
 
             client.SendMessage(text == null ? null : Encoding.UTF8.GetBytes(text));
 
-            Assert.Equal(published ? 1 : 0, messages.Count);
-            if (published)
+            Assert.Equal(published == null ? 0 : 1, messages.Count);
+            if (published != null)
             {
-                Assert.True(JToken.DeepEquals(JToken.Parse(text), JToken.Parse(Encoding.UTF8.GetString(messages[0]))));
+                Assert.True(JToken.DeepEquals(JToken.Parse(published), JToken.Parse(Encoding.UTF8.GetString(messages[0]))));
             }
+        }
+
+        [Fact]
+        public void ARequestWhoseListenerPassesTheTimeLimitIsPublishedOnce()
+        {
+            using var client = new GarlanixLocalClient();
+            var calls = 0;
+            client.MessageReceived += (sender, e) =>
+            {
+                if (Interlocked.Increment(ref calls) == 1)
+                {
+                    Thread.Sleep(TimeSpan.FromSeconds(GarlanixServiceTime.TimeOutSeconds + 0.5));
+                }
+            };
+
+            client.SendMessage(Encoding.UTF8.GetBytes("{\"action\":\"slow\"}"));
+
+            Assert.Equal(1, calls);
         }
     }
 }

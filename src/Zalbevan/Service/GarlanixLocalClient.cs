@@ -195,9 +195,6 @@ namespace Zalbevan.Service
             try
             {
                 string json = Encoding.UTF8.GetString(args.Message);
-                // A failed TryDeserializeMessage has already called TerminateImmediately. This log
-                // line is reached only if the process exit did not stop the thread, for example
-                // when termination is already under way.
                 if (!this.TryDeserializeMessage(json, out ZalbevanMessageRequest requestMessage))
                 {
                     Log.Error("GetZalbevanMessage FAILED for message of " + args.Message.Length + " bytes");
@@ -283,9 +280,6 @@ namespace Zalbevan.Service
                 // First try with normal JSON deserialization
                 if (this.TryDeserializeMessage(str, out ZalbevanMessageRequest requestMessage))
                 {
-                    // A false result can mean the run passed the time threshold after listeners
-                    // had already been called. The direct retry below then raises MessageReceived
-                    // a second time for the same request.
                     if (!this.TryPreProcessRequestWithTimeout(requestMessage, out object _))
                     {
                         Log.Error("SendMessage: TryPreProcessRequestWithTimeout failed, trying direct approach");
@@ -517,13 +511,13 @@ namespace Zalbevan.Service
 
         /// <summary>
         /// Wrapper around TryPreProcessRequest with timeout and performance monitoring.
-        /// Returns false when processing took longer than the timeout.
+        /// A run that took longer than the timeout is logged; its listeners have already run.
         /// </summary>
         private bool TryPreProcessRequestWithTimeout(ZalbevanMessageRequest request, out object response)
         {
             // The threshold is checked only after TryPreProcessRequest returns; a long-running
             // call is never interrupted. For example, with TimeOutSeconds = 2 a run taking 2.5 s
-            // completes fully and then reports false.
+            // completes fully and is then logged.
             var timeout = TimeSpan.FromSeconds(GarlanixServiceTime.TimeOutSeconds);
             var startTime = DateTime.UtcNow;
             
@@ -536,7 +530,6 @@ namespace Zalbevan.Service
                 if (elapsed > timeout)
                 {
                     Log.Error("TryPreProcessRequest took " + elapsed.TotalSeconds.ToString("F2") + "s (timeout threshold: " + timeout.TotalSeconds + "s)");
-                    return false;
                 }
                 return result;
             }
@@ -737,10 +730,6 @@ namespace Zalbevan.Service
             catch (Exception ex)
             {
                 Log.Error(ex, "Deserialization failed for type " + typeof(T).FullName + " - attempting fallback");
-                // Any parse exception ends the process, so the "attempting fallback" in the log
-                // text is not followed by a fallback. The escaped-JSON and raw fallbacks in
-                // SendMessage only run after a parse that did not throw.
-                TerminateImmediately("Deserialization error");
                 result = default(T);
                 return false;
             }
@@ -761,7 +750,7 @@ namespace Zalbevan.Service
             try
             {
                 // Immediate termination without cleanup to prevent race conditions
-                Environment.Exit(0);
+                Environment.Exit(1);
             }
             catch (Exception)
             {
