@@ -22,6 +22,7 @@ namespace Zalbevan.Service
         private readonly System.IO.Stream inputStream;
         private readonly System.IO.Stream outputStream;
         private readonly MessageBatcher messageBatcher;
+        private readonly GarlanixLocalClient client;
         private readonly SemaphoreSlim writeLock;
         private readonly CancellationTokenSource cancellationTokenSource;
         private readonly Channel<Byte[]> channel;
@@ -62,6 +63,7 @@ namespace Zalbevan.Service
             this.channel = Channel.CreateBounded<Byte[]>(channelOptions);
             this.channelWriter = this.channel.Writer;
             this.channelReader = this.channel.Reader;
+            this.client = client;
             if(client != null)
             {
                 client.MessageReceived += this.OnClientMessageReceived;
@@ -424,7 +426,10 @@ namespace Zalbevan.Service
                     {
                         try
                         {
-                            await this.MessageReceived(message);
+                            foreach(Func<Byte[], Task> subscriber in this.MessageReceived.GetInvocationList())
+                            {
+                                await subscriber(message);
+                            }
                         }
                         catch(Exception ex)
                         {
@@ -590,6 +595,10 @@ namespace Zalbevan.Service
                 return;
             }
             this.isDisposed = true;
+            if(this.client != null)
+            {
+                this.client.MessageReceived -= this.OnClientMessageReceived;
+            }
             this.cancellationTokenSource.Cancel();
             this.channelWriter.TryComplete();
             SafeDispose(this.messageBatcher, nameof(this.messageBatcher));
