@@ -249,8 +249,6 @@ namespace Zalbevan.Service.Tests
             {
                 Log.Trace("  - Testing concurrent sends through clients and handlers");
 
-                // Only JSON objects and broken shapes are sent: the client ends the process on a
-                // JSON array, string or number.
                 var validBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { action = "getSettings", payload = new { key = "concurrent" } }));
                 var invalidBytes = Encoding.UTF8.GetBytes("{ invalid json");
                 var tasks = new Task[5];
