@@ -46,7 +46,7 @@ namespace Zalbevan.Service
         /// A null client is allowed; in that case the handler only reads. The maxQueueSize value
         /// bounds both the incoming channel and the outgoing batcher.
         /// </summary>
-        public AsyncNativeMessagingHandler(GarlanixLocalClient client, Stream inputStream, Stream outputStream, Int32 maxQueueSize = 1000, Int32 batchSize = 10, Int32 batchDelayMs = 50)
+        public AsyncNativeMessagingHandler(GarlanixLocalClient client, Stream inputStream, Stream outputStream, Int32 maxQueueSize = DefaultMaxQueueSize, Int32 batchSize = DefaultBatchSize, Int32 batchDelayMs = DefaultBatchDelayMs)
         {
             this.startTime = DateTime.UtcNow;
             this.inputStream = inputStream ?? throw new ArgumentNullException(nameof(inputStream));
