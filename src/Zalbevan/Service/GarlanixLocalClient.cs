@@ -195,7 +195,7 @@ namespace Zalbevan.Service
             try
             {
                 string json = Encoding.UTF8.GetString(args.Message);
-                if (!this.TryDeserializeMessage(json, out ZalbevanMessageRequest requestMessage))
+                if (!this.TryDeserializeMessage(json, out ZalbevanMessageRequest _))
                 {
                     Log.Error("GetZalbevanMessage FAILED for message of " + args.Message.Length + " bytes");
                 }

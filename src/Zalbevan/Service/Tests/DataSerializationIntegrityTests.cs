@@ -165,7 +165,7 @@ namespace Zalbevan.Service.Tests
                                 };
 
                                 var json = JsonConvert.SerializeObject(testMessage);
-                                var deserialized = JsonConvert.DeserializeObject(json);
+                                JsonConvert.DeserializeObject(json);
 
                                 // Only an empty serialized string or a thrown exception counts as
                                 // a failure. The deserialized value itself is not compared.

@@ -18,16 +18,13 @@ namespace Zalbevan.Service.Tests
             try
             {
                 // Create a client to test disconnection handling
-                Boolean serviceDisconnected = false;
                 var client = new GarlanixLocalClient();
                 
                 // Subscribe to disconnection event
                 client.GarlanixServiceDisconnected += (sender, e) =>
                 {
+                    // Whether a disconnect happened is judged from the log output.
                     Trace("Garlanix Service disconnection event fired!");
-                    // Set from the event handler, but never read afterward. Whether a disconnect
-                    // happened is judged from the log output.
-                    serviceDisconnected = true;
                 };
                 
                 // Try to connect

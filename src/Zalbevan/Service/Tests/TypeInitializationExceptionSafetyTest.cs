@@ -68,9 +68,6 @@ namespace Zalbevan.Service.Tests
             {
                 Log.Trace("  - Testing exception safety in hybrid messaging system");
 
-                // Use a local variable instead of class field to avoid static lambda issues
-                var exceptionCaught = false;
-
                 // FirstChanceException is raised for every exception thrown in the process, before
                 // any catch block runs. The filter limits this handler to
                 // TypeInitializationException only.
@@ -78,7 +75,6 @@ namespace Zalbevan.Service.Tests
                 {
                     if (e.Exception is TypeInitializationException)
                     {
-                        exceptionCaught = true;
                         Log.Trace("  - TypeInitializationException was caught by handler");
                     }
                 };
