@@ -144,7 +144,7 @@ namespace Zalbevan.Service.Tests
                 // Interlocked.
                 var failureCount = 0;
                 
-                for (var i = 0; i < 10; i++)
+                for (var i = 0; i < tasks.Length; i++)
                 {
                     // The for loop variable is shared across iterations. This per-iteration copy
                     // gives each lambda its own task index.
@@ -192,9 +192,9 @@ namespace Zalbevan.Service.Tests
                     return false;
                 }
 
-                // 10 tasks times 5 iterations gives 50 operations. This must change if either loop
-                // bound changes.
-                Log.Trace($"Concurrent serialization test passed: all {10 * 5} operations successful");
+                // 10 tasks times 5 iterations gives 50 operations. This must change if the inner
+                // loop bound changes.
+                Log.Trace($"Concurrent serialization test passed: all {tasks.Length * 5} operations successful");
                 return true;
             }
             catch (Exception ex)

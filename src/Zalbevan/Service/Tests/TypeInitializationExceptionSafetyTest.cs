@@ -184,7 +184,7 @@ namespace Zalbevan.Service.Tests
                     // Thirty thread-pool tasks make several threads use the serializer at the same
                     // time, which exercises concurrent first use of shared state.
                     var tasks = new Task[30];
-                    exceptions = new Exception[30];
+                    exceptions = new Exception[tasks.Length];
 
                     for (int i = 0; i < tasks.Length; i++)
                     {
