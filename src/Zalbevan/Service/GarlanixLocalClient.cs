@@ -533,10 +533,10 @@ namespace Zalbevan.Service
                 }
                 return result;
             }
-            catch (Exception timeoutEx)
+            catch (Exception ex)
             {
                 var elapsed = DateTime.UtcNow - startTime;
-                Log.Error(timeoutEx, "TryPreProcessRequestWithTimeout failed after " + elapsed.TotalSeconds.ToString("F2") + "s, trying safe fallback");
+                Log.Error(ex, "TryPreProcessRequestWithTimeout failed after " + elapsed.TotalSeconds.ToString("F2") + "s, trying safe fallback");
                 response = null;
                 return false;
             }

@@ -326,9 +326,9 @@ namespace Zalbevan.Service.Tests
                 var messageData = new Byte[messageLength];
                 // A single ReadAsync may return fewer bytes than requested. Any short read is
                 // reported as incomplete, with no retry.
-                var data = await testStream.ReadAsync(messageData);
+                var bodyBytesRead = await testStream.ReadAsync(messageData);
                 
-                if (data != messageLength)
+                if (bodyBytesRead != messageLength)
                 {
                     return false; // Message data incomplete
                 }
