@@ -19,8 +19,8 @@ namespace Zalbevan.Service
         private const Int32 DefaultBatchSize = 10;
         private const Int32 DefaultBatchDelayMs = 50;
         private static readonly Boolean IsMacOS = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
-        private readonly System.IO.Stream inputStream;
-        private readonly System.IO.Stream outputStream;
+        private readonly Stream inputStream;
+        private readonly Stream outputStream;
         private readonly MessageBatcher messageBatcher;
         private readonly GarlanixLocalClient client;
         private readonly SemaphoreSlim writeLock;

@@ -58,38 +58,38 @@ namespace Zalbevan.Service
                     // Check if we're running a monitored test
                     if (args.Length > 0 && args[0].Equals("--test-garlanix-disconnect", StringComparison.OrdinalIgnoreCase))
                     {
-                        bool testPassed = await Zalbevan.Service.Tests.GarlanixServiceDisconnectionTest.RunTestAsync();
+                        bool testPassed = await GarlanixServiceDisconnectionTest.RunTestAsync();
                         // The exit code is 0 when the test passes and 1 when it fails.
                         return testPassed ? 0 : 1;
                     }
                     
                     if (args.Length > 0 && args[0].Equals("--test-cross-platform", StringComparison.OrdinalIgnoreCase))
                     {
-                        bool testPassed = await Zalbevan.Service.Tests.CrossPlatformCompatibilityTest.RunTestAsync();
+                        bool testPassed = await CrossPlatformCompatibilityTest.RunTestAsync();
                         return testPassed ? 0 : 1;
                     }
                     
                     if (args.Length > 0 && args[0].Equals("--test-type-initialization", StringComparison.OrdinalIgnoreCase))
                     {
-                        bool testPassed = await Zalbevan.Service.Tests.TypeInitializationExceptionTest.RunTestAsync();
+                        bool testPassed = await TypeInitializationExceptionTest.RunTestAsync();
                         return testPassed ? 0 : 1;
                     }
                     
                     if (args.Length > 0 && args[0].Equals("--test-plugin-communication", StringComparison.OrdinalIgnoreCase))
                     {
-                        bool testPassed = await Zalbevan.Service.Tests.PluginCommunicationTest.RunTestAsync();
+                        bool testPassed = await PluginCommunicationTest.RunTestAsync();
                         return testPassed ? 0 : 1;
                     }
                     
                     if (args.Length > 0 && args[0].Equals("--test-type-safety", StringComparison.OrdinalIgnoreCase))
                     {
-                        bool testPassed = await Zalbevan.Service.Tests.TypeInitializationExceptionSafetyTest.RunTestAsync();
+                        bool testPassed = await TypeInitializationExceptionSafetyTest.RunTestAsync();
                         return testPassed ? 0 : 1;
                     }
                     
                     if (args.Length > 0 && args[0].Equals("--test-delayed-logging", StringComparison.OrdinalIgnoreCase))
                     {
-                        bool testPassed = await Zalbevan.Service.Tests.DelayedLoggingTest.RunTestAsync();
+                        bool testPassed = await DelayedLoggingTest.RunTestAsync();
                         return testPassed ? 0 : 1;
                     }
 

@@ -105,7 +105,7 @@ namespace Zalbevan.Service.Tests
 
                 Log.Trace("[PluginTest] 🎯 KEY FIX VERIFIED: No deadlock - plugin actions processed asynchronously");
             }
-            catch (System.TypeInitializationException tex)
+            catch (TypeInitializationException tex)
             {
                 Log.Error(tex, "[PluginTest] ⚠️  TypeInitializationException in native messaging pipeline test");
                 // Rethrown so RunTestAsync reports the failure and skips the remaining checks.
@@ -148,7 +148,7 @@ namespace Zalbevan.Service.Tests
 
                 Log.Trace($"[PluginTest] ✅ {sendTasks.Length} concurrent messages processed");
             }
-            catch (System.TypeInitializationException tex)
+            catch (TypeInitializationException tex)
             {
                 Log.Error(tex, "[PluginTest] ⚠️  TypeInitializationException in concurrent message processing test");
                 throw;
@@ -210,7 +210,7 @@ namespace Zalbevan.Service.Tests
                 // never leave their tasks.
                 Log.Trace("[PluginTest] ✅ All concurrent plugin instances completed successfully");
             }
-            catch (System.TypeInitializationException tex)
+            catch (TypeInitializationException tex)
             {
                 // Only a TypeInitializationException gets its own log entry here. Any other
                 // exception raised outside the tasks still propagates to RunTestAsync.
@@ -312,7 +312,7 @@ namespace Zalbevan.Service.Tests
                     Log.Trace($"[PluginTest] Rapid message test: {ex.Message}");
                 }
             }
-            catch (System.TypeInitializationException tex)
+            catch (TypeInitializationException tex)
             {
                 Log.Error(tex, "[PluginTest] ⚠️  TypeInitializationException in error conditions test");
                 throw;
